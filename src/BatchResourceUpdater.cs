@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 
 internal class Vars : IDisposable
 {
@@ -102,7 +101,7 @@ internal class Vars : IDisposable
 		return strings;
 	}
 
-	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose(bool disposing)
 	{
 		if (disposing)
 			this.Destroy();
