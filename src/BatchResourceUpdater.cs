@@ -147,18 +147,18 @@ internal partial class RESFiles : Endpoint
 			if (resType == (Char*)2)
 			{
 				// Bitmaps are stored without their 14-byte file header
-				success = (Boolean)Module1.addOrReplaceResource(rsrc, (Char*)2, resName, index, (Byte*)data + 14, (UInt32)(size - 14), (uint)overwrite);
+				success = Module1.addOrReplaceResource(rsrc, (Char*)2, resName, index, (Byte*)data + 14, size - 14, overwrite);
 			}
 			else if (resType == (Char*)3 || resType == (Char*)1)
 			{
-				success = (Boolean)Module1.addICOIndividual(resType, resName, index, data, rsrc, (uint)overwrite);
+				success = Module1.addICOIndividual(resType, resName, index, data, rsrc, overwrite);
 			}
 			else if (resType == (Char*)14 || resType == (Char*)12)
 			{
-				success = (Boolean)Module1.addICOGroup(resType, resName, index, data, rsrc, (uint)overwrite);
+				success = Module1.addICOGroup(resType, resName, index, data, rsrc, overwrite);
 			}
 			else
-				success = (Boolean)Module1.addOrReplaceResource(rsrc, resType, resName, index, data, (uint)size, (uint)overwrite);
+				success = Module1.addOrReplaceResource(rsrc, resType, resName, index, data, size, overwrite);
 			if (!success)
 				throw new UnauthorizedAccessException("Could not overwrite entry");
 			this.edited[p[0]] = true;
@@ -178,11 +178,11 @@ internal partial class RESFiles : Endpoint
 			UInt16 index = UInt16.Parse(p[3]);
 			Boolean success;
 			if (resType == (Char*)3 || resType == (Char*)1)
-				success = (Boolean)Module1.deleteICOIndividual(resType, resName, index, rsrc);
+				success = Module1.deleteICOIndividual(resType, resName, index, rsrc);
 			else if (resType == (Char*)14 || resType == (Char*)12)
-				success = (Boolean)Module1.deleteICOGroup(resType, resName, index, rsrc);
+				success = Module1.deleteICOGroup(resType, resName, index, rsrc);
 			else
-				success = (Boolean)Module1.deleteResource(rsrc, resType, resName, index);
+				success = Module1.deleteResource(rsrc, resType, resName, index);
 			if (!success)
 				throw new Exception("Failed to remove entry");
 			this.edited[p[0]] = true;

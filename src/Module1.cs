@@ -50,7 +50,7 @@ internal static unsafe class Module1
 
 	public static void Swap<T>(ref T a, ref T b) { var t = a; a = b; b = t; }
 
-	public static Boolean shouldSave(Boolean exists, UInt32 overwrite) { return overwrite == OVERWRITE_ALWAYS || exists == (overwrite == OVERWRITE_ONLY); }
+	public static Boolean shouldSave(Boolean exists, Int32 overwrite) { return overwrite == OVERWRITE_ALWAYS || exists == (overwrite == OVERWRITE_ONLY); }
 
 	public static Char* convertToId(String s) { return UInt16.TryParse(s.TrimStart('#'), out var id) ? (Char*)id : (Char*)Marshal.StringToHGlobalUni(s); }
 
@@ -86,7 +86,7 @@ internal static unsafe class Module1
 		return d != null && d.TryGetData(lang, out var data) ? data.CreateReader().ReadToEnd() : null;
 	}
 
-	static Boolean putResource(Rsrc* rsrc, Char* type, Char* name, UInt16 lang, Byte[] bytes, UInt32 overwrite)
+	static Boolean putResource(Rsrc* rsrc, Char* type, Char* name, UInt16 lang, Byte[] bytes, Int32 overwrite)
 	{
 		if (!shouldSave(getResource(rsrc, type, name, lang) != null, overwrite))
 			return false;
@@ -94,7 +94,7 @@ internal static unsafe class Module1
 		return true;
 	}
 
-	public static Boolean addOrReplaceResource(Rsrc* rsrc, Char* type, Char* name, UInt16 lang, void* data, UInt32 size, UInt32 overwrite)
+	public static Boolean addOrReplaceResource(Rsrc* rsrc, Char* type, Char* name, UInt16 lang, void* data, UInt32 size, Int32 overwrite)
 	{
 		return putResource(rsrc, type, name, lang, new Span<Byte>(data, (Int32)size).ToArray(), overwrite);
 	}
@@ -115,12 +115,12 @@ internal static unsafe class Module1
 		return cursor ? [.. new Span<Byte>(e + 4, 4), .. image] : image.ToArray();
 	}
 
-	public static Boolean addICOIndividual(Char* type, Char* name, UInt16 lang, void* data, Rsrc* rsrc, UInt32 overwrite)
+	public static Boolean addICOIndividual(Char* type, Char* name, UInt16 lang, void* data, Rsrc* rsrc, Int32 overwrite)
 	{
 		return putResource(rsrc, type, name, lang, getICOImage((Byte*)data, (Byte*)data + 6, type == (Char*)1), overwrite);
 	}
 
-	public static Boolean addICOGroup(Char* type, Char* name, UInt16 lang, void* data, Rsrc* rsrc, UInt32 overwrite)
+	public static Boolean addICOGroup(Char* type, Char* name, UInt16 lang, void* data, Rsrc* rsrc, Int32 overwrite)
 	{
 		if (!shouldSave(getResource(rsrc, type, name, lang) != null, overwrite))
 			return false;
@@ -161,7 +161,7 @@ internal class Files : Endpoint
 
 	public unsafe void Add(String spec, void* data, UInt32 size, Int32 overwrite)
 	{
-		if (!Module1.shouldSave(File.Exists(spec), (UInt32)overwrite))
+		if (!Module1.shouldSave(File.Exists(spec), overwrite))
 			throw new UnauthorizedAccessException("Could not overwrite file");
 		File.WriteAllBytes(spec, new ReadOnlySpan<Byte>(data, (Int32)size));
 	}
