@@ -75,7 +75,7 @@ internal class Vars : IDisposable
 
 	public List<String> Expand(String name)
 	{
-		List<String> strings = null, newStrings = null;
+		List<String> strings, newStrings;
 		strings = new List<String>();
 		newStrings = new List<String>();
 
@@ -196,9 +196,8 @@ internal class Endpoints : Endpoint
 	public Endpoint GetEndpoint(String spec)
 	{
 		Int32 i = 0;
-		var eps = endpoints;
-		for (; i < eps.Length; ++i)
-			if (eps[i].IsSpec(spec))
+		for (; i < endpoints.Length; ++i)
+			if (endpoints[i].IsSpec(spec))
 				return this.endpoints[i];
 		return null;
 	}
@@ -223,9 +222,8 @@ internal class Endpoints : Endpoint
 	public virtual void Commit()
 	{
 		Int32 i = 0;
-		Endpoint[] eps = endpoints;
-		for (; i < eps.Length; ++i)
-			eps[i].Commit();
+		for (; i < endpoints.Length; ++i)
+			endpoints[i].Commit();
 	}
 }
 public interface Endpoint
